@@ -1,0 +1,15 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ManicTime.Client.Storage.SslCertificates
+{
+	/// <summary>
+	/// Stores certificate exceptions keyed by certificate thumbprint.
+	/// </summary>
+	public interface ISslCertificateExceptionDatabase
+	{
+		Task<SslCertificateException> GetAsync(string certificateThumbprint, CancellationToken cancellationToken);
+
+		Task<SslCertificateException> SaveAsync(SslCertificateException sslCertificateException, CancellationToken cancellationToken);
+	}
+}

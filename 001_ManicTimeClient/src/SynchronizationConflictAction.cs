@@ -1,0 +1,12 @@
+namespace ManicTime.Client
+{
+	/// <summary>
+	/// How a synchronization conflict is resolved.
+	/// </summary>
+	public enum SynchronizationConflictAction
+	{
+		Republish,
+
+		Merge,
+	}
+}
