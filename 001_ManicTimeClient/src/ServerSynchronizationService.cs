@@ -71,8 +71,8 @@ namespace ManicTime.Client
                     using (await _lock.LockAsync(serverKey, CancellationToken.None).ConfigureAwait(false))
                     {
                         TimelineSynchronizationDirection direction = (server.ServerType == SettingsServerType.OfflineAndWeb
-                            ? TimelineSynchronizationDirection.Bidirectional
-                            : TimelineSynchronizationDirection.UploadWhenEncrypted);
+                            ? TimelineSynchronizationDirection.Both
+                            : TimelineSynchronizationDirection.LocalToRemote);
 
                         foreach (var serverTimeline in server.Timelines)
                         {

@@ -2,9 +2,8 @@ using System;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Synchronization;
-using Shared.Storage.Timelines;
-using Shared.Storage.Timelines.Caching;
-using Shared.Storage.Timelines.Diagnostics;
+using ManicTime.Shared.Storage.Timelines;
+using ManicTime.Shared.Storage.Timelines.Caching;
 
 namespace ManicTime.Client.Storage.Synchronization
 {

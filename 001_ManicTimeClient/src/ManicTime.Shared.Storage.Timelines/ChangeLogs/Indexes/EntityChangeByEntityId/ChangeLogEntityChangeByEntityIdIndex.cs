@@ -1,0 +1,7 @@
+namespace ManicTime.Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityId
+{
+	public static class ChangeLogEntityChangeByEntityIdIndex
+	{
+		public const string Name = "EntityChangeByEntityId";
+	}
+}
