@@ -3,13 +3,15 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using EventTrackerStub;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace ManicTime.Client.App
 {
 	/// <summary>
-	/// Starts the client on a data folder, runs until standard input ends, then stops.
+	/// Starts the client on a data folder, passes standard input to the event tracker until it ends,
+	/// then stops.
 	/// Usage: ManicTime.Client.App DATA_FOLDER
 	/// </summary>
 	public static class Program
@@ -31,9 +33,7 @@ namespace ManicTime.Client.App
 				var registry = ClientContainer.AddStartupServices(container.Resolve<StartupServiceRegistry>());
 				await registry.StartAsync(container, CancellationToken.None).ConfigureAwait(false);
 				ApplicationLog.WriteInfo("Started.");
-				while (await Console.In.ReadLineAsync().ConfigureAwait(false) != null)
-				{
-				}
+				await container.Resolve<LineEventTracker>().RunAsync(Console.In).ConfigureAwait(false);
 				await registry.StopAsync(CancellationToken.None).ConfigureAwait(false);
 				ApplicationLog.WriteInfo("Stopped.");
 			}

@@ -9,9 +9,9 @@ using Oblatix.ManicTime.Shared.Helpers;
 using ManicTime.Client.DocumentTracking;
 using ManicTime.Client.Tracker.TimelineCommandGenerators.Commands;
 using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
-using Shared.Storage.Timelines;
-using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.ChangeLogs.Schema;
+using ManicTime.Shared.Storage.Timelines;
+using ManicTime.Shared.Storage.Timelines.ChangeLogs;
+using ManicTime.Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Storage;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
@@ -67,6 +67,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 {
                     var timelineKey = changedTimelines[i].TimelineKey;
                     _timelineKeyByTimelineType.Add(_trackedSchemas[i].Type.Name, timelineKey);
+                    _timelineCache[timelineKey] = changedTimelines[i];
                     // Each timeline keeps at most 100 recent activities.
                     _activityCache.Add(timelineKey, new LruCache<Guid, CachedActivity>(100));
                 }
@@ -75,17 +76,17 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
         public async Task<LocalStoreChangeGeneratorTimelineState[]> CreateChangesByTimelineKeyAsync(Timeline[] timelines, TimelineCommandType timelineCommandType, IEnumerable<object> commands, CancellationToken cancellationToken)
         {
-            var timelineTypes = _trackedSchemas.Select(s => _timelineKeyByTimelineType[s.Type.Name]).ToArray();
+            var timelineTypes = _trackedSchemas.Select(s => s.Type.Name).ToArray();
 
             // Single() throws unless exactly one of the passed timelines has each tracked key.
-            var stateByTimelineType = timelineTypes.ToDictionary(tt => tt, tt => new LocalStoreProcessingTimelineState(timelines.Single(t => t.TimelineKey == tt)));
+            var stateByTimelineType = timelineTypes.ToDictionary(tt => tt, tt => new LocalStoreProcessingTimelineState(timelines.Single(t => t.TimelineKey == _timelineKeyByTimelineType[tt])));
 
             foreach (var schema in _trackedSchemas)
             {
                 var timelineKey = _timelineKeyByTimelineType[schema.Type.Name];
-                // _timelineCache must hold an entry for every tracked key, which
-                // CommitTimelineState provides; otherwise this indexer throws.
-                await RefreshTimelineCacheAsync(_timelineCache[timelineKey], timelines.Single(t => t.TimelineKey == timelineKey), stateByTimelineType[timelineKey], cancellationToken).ConfigureAwait(false);
+                // _timelineCache holds every tracked key: EnsureTimelinesExistAsync fills it and
+                // CommitTimelineState keeps it current.
+                await RefreshTimelineCacheAsync(_timelineCache[timelineKey], timelines.Single(t => t.TimelineKey == timelineKey), stateByTimelineType[schema.Type.Name], cancellationToken).ConfigureAwait(false);
             }
 
             foreach (var command in commands)
@@ -206,7 +207,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
                 changesByTimelineType.Add(timelineState.TimelineSchema.Type.Name, 
                     _changeFactory.CreateActivityChange(timelineState.TimelineSchema, timelineState.UpdateLastChangeId(),
-                        timelineState.UpdateLastEntityId(), createActivity.Key, createActivity.Start, createActivity.End));
+                        timelineState.UpdateLastEntityId(), createActivity.Key, createActivity.Start, createActivity.End, timelineState.GetGroupId(timelineDetails.GroupKey)));
 
                 foreach (var item in timelineDetails.Items)
                 {
@@ -334,23 +335,23 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             if (deleteActivity == null)
                 return false;
 
-            // Activity keys are looked up only in the cache of the Activity timeline, so an
-            // activity evicted from the 100-entry cache is not deleted and the command falls
-            // through.
-            var activityCache = _activityCache[_timelineKeyByTimelineType[nameof(Tracker.Sp.Activity)]];
+            // Activity keys are looked up in the caches of the tracked timelines, and only the
+            // activity's own timeline is changed, so an activity evicted from its timeline's
+            // 100-entry cache is not deleted and the command falls through.
+            var activityCache = _activityCache.Values.FirstOrDefault(c => c.TryGet(deleteActivity.ActivityKey, out _)) ?? new LruCache<Guid, CachedActivity>(0);
             if (activityCache.TryGet(deleteActivity.ActivityKey, out CachedActivity cachedActivity))
             {
-                foreach (var timelineType in timelineTypes)
+                foreach (var timelineType in new[] { cachedActivity.Change.TimelineType })
                 {
                     var state = stateByTimelineType[timelineType];
-                    var lastTimelineChange = state.GetLastChangeByActivityId(cachedActivity.Change.EntityId);
+                    var lastTimelineChange = state.GetLastChangeByActivityId(cachedActivity.Change.EntityId) ?? cachedActivity.Change;
                     // Timelines whose last change for this activity is already a delete are
                     // skipped, so a delete is never issued twice.
                     if (lastTimelineChange.ChangeType == ChangeType.Delete)
                         continue;
 
                     var timelineChanges = (await _timelineService.GetNewChangesAsync(state.TimelineKey, state.LastChangeIdBeforeUpdate, 1000, cancellationToken).ConfigureAwait(false)).Changes;
-                    var change = _changeFactory.DeleteActivityChange(state.TimelineSchema, state.UpdateLastChangeId(), cachedActivity.Change.EntityId);
+                    var change = _changeFactory.DeleteActivityChange(state.TimelineSchema, state.UpdateLastChangeId(), cachedActivity.Change.EntityId, deleteActivity.ActivityKey);
 
                     // Item changes are selected from the first page only, and each one matching
                     // the activity gets a delete.
@@ -380,13 +381,15 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             // An update needs both start and end; otherwise the command is not handled.
             if (updateActivity?.Start != null && updateActivity.End != null)
             {
-                var activityCache = _activityCache[_timelineKeyByTimelineType[nameof(Tracker.Sp.Activity)]];
+                var activityCache = _activityCache.Values.FirstOrDefault(c => c.TryGet(updateActivity.ActivityKey, out _)) ?? new LruCache<Guid, CachedActivity>(0);
                 if (activityCache.TryGet(updateActivity.ActivityKey, out CachedActivity cachedActivity))
                 {
-                    foreach (var timelineType in timelineTypes)
+                    foreach (var timelineType in new[] { cachedActivity.Change.TimelineType })
                     {
                         var state = stateByTimelineType[timelineType];
-                        var lastTimelineChange = state.GetLastChangeByActivityId(cachedActivity.Change.EntityId);
+                        var lastTimelineChange = state.GetLastChangeByActivityId(cachedActivity.Change.EntityId) ?? cachedActivity.Change;
+                        // The group is read so that the commit can name the activity's group.
+                        await GetGroupChangeAsync(state, cachedActivity.GroupKey, cancellationToken).ConfigureAwait(false);
 
                         // Looks for the original version of the activity, first in the pending
                         // changes, then in the store after the cached change.
@@ -405,10 +408,10 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
                         if (updateActivity.Start != initialTimeInterval.Start || updateActivity.End != initialTimeInterval.End)
                         {
-                            // Timelines other than Activity first reuse an existing change
-                            // matching the new times, and create an update only when none is
-                            // found.
-                            if (timelineType != nameof(Tracker.Sp.Activity))
+                            // Timelines other than the activity's own first reuse an existing
+                            // change matching the new times, and create an update only when none
+                            // is found.
+                            if (timelineType != cachedActivity.Change.TimelineType)
                             {
                                 var tempChange = FindActivityChange(state.Changes, cachedActivity.Change, (int) lastTimelineChange.NewValues.GetValue("groupId"), updateActivity.Start, updateActivity.End);
 
@@ -429,9 +432,9 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                                 }
                             }
 
-                            // On the Activity timeline the time update is written only while the
-                            // cached interval still equals the initial one.
-                            if (timelineType != nameof(Tracker.Sp.Activity) || cachedActivity.Change.NewValues.GetActivityTimeInterval() == initialTimeInterval)
+                            // On the activity's own timeline the time update is written only while
+                            // the cached interval still equals the initial one.
+                            if (timelineType != cachedActivity.Change.TimelineType || cachedActivity.Change.NewValues.GetActivityTimeInterval() == initialTimeInterval)
                             {
                                 var updateLastChangeId = state.UpdateLastChangeId();
                                 var change = lastTimelineChange.CreateUpdate(updateLastChangeId,

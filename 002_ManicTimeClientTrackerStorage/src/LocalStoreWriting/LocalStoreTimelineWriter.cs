@@ -60,6 +60,11 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
     private LocalStoreBatch _uncommitedBatch;
 
+    /// <summary>
+    /// The tracker timelines, as locked by the last flush; the flush at start sets them.
+    /// </summary>
+    public Timeline[] ActiveTimelines { get; private set; } = new Timeline[0];
+
     public LocalStoreTimelineWriter(IEventTracker eventTracker, ITimelineService timelineService, AggregateTimelineCommandGenerator commandGenerator, LocalStoreChangeGenerator changeGenerator, IGlobalAppSettingsSnapshot appSettingsSnapshot, IDeviceInfoReader deviceInfoReader)
     {
       _eventTracker = eventTracker;
@@ -96,6 +101,12 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
       // Action tracker needs to be restarted to report all activities again otherwise they may not get storeed if there is no future activty changes.
       _eventTracker.Start();
+
+      // A first flush ensures and locks the tracker timelines, which sets ActiveTimelines.
+      if (enableStore)
+      {
+        FlushAsync(TimeSpan.Zero, CancellationToken.None).Forget();
+      }
     }
 
     public IObservable<TrackerEvent> ObserveReceivedEvents()
@@ -124,9 +135,10 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
         var events = RemoveEventsFromUnprocessedQueue(_unprocessedEvents.Count).ToArray();
 
         _uncommitedBatch = new LocalStoreBatch();
-        _uncommitedBatch = _changeGenerator.Apply(events, _uncommitedBatch);
+        _uncommitedBatch = _commandGenerator.Apply(events, _uncommitedBatch);
 
         await CommitBatchAsync(_uncommitedBatch, cancellationToken).ConfigureAwait(false);
+        _uncommitedBatch = null;
 
         _flushTimer.Restart();
       }
@@ -148,16 +160,17 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
         commands.ForEach(kv => _localStoreLog.AddAsync(LogEntryType.Debug, new CommandBatchCreated(kv.Key, kv.Value)));
       }
 
-      // Only timelines not yet recorded as committed in this batch are locked, and the locks are
-      // held until every remaining timeline has been checked and written.
-      using (await TimelineLockRepository.GetMultiLockAsync(batch.TimelineState.Keys.Where(key => !batch.CommitedTimelineKeys.Contains(key)))
+      // The tracker timelines are ensured and locked, and the locks are held until every
+      // remaining timeline has been checked and written.
+      using (var timelineLock = await _changeGenerator.LockAndGetTimelinesForUpdateAsync(cancellationToken)
                .ConfigureAwait(false))
       {
+        ActiveTimelines = batch.Timelines = timelineLock.Timelines;
         var timelineStatesByKey = new Dictionary<string, LocalStoreChangeGeneratorTimelineState>();
 
         foreach (var kv in commands)
         {
-          var timelineStates = await _changeGenerator.GenerateChangesAsync(batch, kv.Key, kv.Value, cancellationToken).ConfigureAwait(false);
+          var timelineStates = await _changeGenerator.CreateChangesByTimelineKeyAsync(batch.Timelines, kv.Key, kv.Value, cancellationToken).ConfigureAwait(false);
 
           foreach (var timelineState in timelineStates)
           {
@@ -184,6 +197,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
           var timeline = batch.Timelines.First(t => t.TimelineKey == timelineKey);
           timeline = await CommitChangesAsync(timeline, timelineState.Changes, cancellationToken).ConfigureAwait(false);
+          _changeGenerator.CommitTimelineState(timeline, timelineState);
 
           // Marked committed before observers are notified, so an observer exception does not
           // cause this timeline to be written again.
@@ -191,6 +205,23 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
           _commitSubject.OnNext(CreateLocalStoreCommit(timeline, timelineState));
         }
+      }
+    }
+
+    /// <summary>
+    /// Commits again the batch whose commit failed (its committed timelines are skipped), then
+    /// drops it.
+    /// </summary>
+    public async Task ClearCommittedAsync()
+    {
+      using (await _flushLock.LockAsync().ConfigureAwait(false))
+      {
+        if (_uncommitedBatch != null)
+        {
+          await CommitBatchAsync(_uncommitedBatch, CancellationToken.None).ConfigureAwait(false);
+        }
+
+        _uncommitedBatch = null;
       }
     }
 

@@ -82,7 +82,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 if (_flushTimer != null)
                 {
                     _flushTimer.Stop();
-                    _localStoreTimelineWriter.Stop();
+                    await _localStoreTimelineWriter.StopAsync(cancellationToken).ConfigureAwait(false);
                     _localStoreServerSynchronizationScheduler.Stop();
                 }
                 // Set inside the lock so a later timer callback or delayed restart sees it and
@@ -112,7 +112,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     // for the full interval.
                     if (_localStoreTimelineWriter.ActiveTimelines.Length != 0)
                     {
-                        await _localStoreTimelineWriter.FlushAsync();
+                        await _localStoreTimelineWriter.FlushAsync(TimeSpan.Zero, CancellationToken.None).ConfigureAwait(false);
                         if (_minIntervalBetweenFlush == TimeSpan.Zero)
                             _flushTimer.Start();
                         else

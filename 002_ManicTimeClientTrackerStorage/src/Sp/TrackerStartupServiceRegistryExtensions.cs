@@ -10,7 +10,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp
         /// </summary>
         public static IStartupServiceRegistry AddTrackerServices(this IStartupServiceRegistry startupServiceRegistry)
         {
-            return startupServiceRegistry.Add<LocalStoreWriting.SystemEventTrackingService>();
+            return startupServiceRegistry.Add<Storage.LocalStoreWriting.SystemEventTrackingService>();
         }
     }
 }

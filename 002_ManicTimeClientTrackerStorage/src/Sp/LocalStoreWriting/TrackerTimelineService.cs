@@ -10,10 +10,10 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.SystemInformation;
 using ManicTime.Client.Timelines;
 using ManicTime.Storage;
-using Shared.Storage.Timelines;
-using Shared.Storage.Timelines.ChangeLogs;
+using ManicTime.Shared.Storage.Timelines;
+using ManicTime.Shared.Storage.Timelines.ChangeLogs;
 using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
-using Shared.Storage.Timelines.ChangeLogs.Schema;
+using ManicTime.Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Client.Synchronization;
 
 namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting

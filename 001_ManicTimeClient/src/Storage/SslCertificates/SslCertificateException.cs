@@ -1,0 +1,6 @@
+namespace ManicTime.Client.Storage.SslCertificates
+{
+	public class SslCertificateException
+	{
+	}
+}
