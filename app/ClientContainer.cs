@@ -1,12 +1,23 @@
 using System;
+using System.Reactive;
 using Autofac;
+using EventTrackerStub;
 using ManicTime.Client.Licensing;
+using ManicTime.Client.ServerCommunication;
+using ManicTime.Client.Storage.Synchronization;
 using ManicTime.Client.Storage.Timelines;
+using ManicTime.Client.Synchronization;
+using ManicTime.Client.TagCombinations;
 using ManicTime.Client.TagCombinations.ServerTagCombinations;
+using ManicTime.Client.Tracker.EventTracking;
 using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
 using ManicTime.Client.Tracker.Storage.Sp;
+using ManicTime.Client.Tracker.TimelineCommandGenerators;
+using ManicTime.Shared.Storage.Timelines;
+using ManicTime.Shared.Storage.Timelines.Caching;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace ManicTime.Client.App
@@ -26,37 +37,37 @@ namespace ManicTime.Client.App
 			builder.RegisterModule<LocalStoreWritingModule>();
 
 			// Local timeline store and index upkeep
-			builder.RegisterType<ManicTime.Shared.Storage.Timelines.TimelineService>().As<ManicTime.Shared.Storage.Timelines.ITimelineService, ManicTime.Shared.Storage.Timelines.Caching.ITimelineCache, IObservable<ManicTime.Shared.Storage.Timelines.TimelineSavedEvent>>().AsSelf().SingleInstance();
-			builder.RegisterType<ManicTime.Shared.Storage.Timelines.TimelineLockService>().SingleInstance();
-			builder.RegisterType<ManicTime.Shared.Storage.Timelines.TimelineIndexService>().As<ManicTime.Shared.Storage.Timelines.ITimelineIndexService>().SingleInstance();
+			builder.RegisterType<TimelineService>().As<ITimelineService, ITimelineCache, IObservable<TimelineSavedEvent>>().AsSelf().SingleInstance();
+			builder.RegisterType<TimelineLockService>().SingleInstance();
+			builder.RegisterType<TimelineIndexService>().As<ITimelineIndexService>().SingleInstance();
 			builder.RegisterType<ClientTimelineIndexUpdateService>().SingleInstance();
 			builder.RegisterType<ClientTimelineIndexUpdateStartupService>().SingleInstance();
 
 			// Server timeline synchronization
-			builder.RegisterType<Synchronization.TimelineEnvironmentDatabase>().SingleInstance();
-			builder.RegisterType<Storage.Synchronization.TimelineSynchronizationFactory>();
-			builder.RegisterType<Storage.Synchronization.TimelineSynchronizationService>();
+			builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
+			builder.RegisterType<TimelineSynchronizationFactory>();
+			builder.RegisterType<TimelineSynchronizationService>();
 			builder.RegisterType<ServerSynchronizationService>().SingleInstance();
-			builder.RegisterType<Synchronization.ServerSynchronizationScheduler>().SingleInstance();
+			builder.RegisterType<ServerSynchronizationScheduler>().SingleInstance();
 
 			// Tag-combination lists
-			builder.RegisterType<ManicTime.Client.ServerCommunication.ServerHttpClientFactory>().SingleInstance();
-			builder.RegisterType<TagCombinations.TagCombinationListDatabase>().As<TagCombinations.ITagCombinationListDatabase>().SingleInstance();
+			builder.RegisterType<ServerHttpClientFactory>().SingleInstance();
+			builder.RegisterType<TagCombinationListDatabase>().As<ITagCombinationListDatabase>().SingleInstance();
 			builder.RegisterType<ServerTagCombinationListService>().SingleInstance();
 			builder.RegisterType<ServerTagCombinationListSynchronizationService>().SingleInstance();
-			builder.RegisterInstance(System.Reactive.Observer.Create<ServerTagCombinationListSynchronizationStatusChanged>(s =>
+			builder.RegisterInstance(Observer.Create<ServerTagCombinationListSynchronizationStatusChanged>(s =>
 			{
 				if (s.Exception == null)
-					Oblatix.ManicTime.Shared.Logging.ApplicationLog.WriteInfo($"Tag-combination list synchronization {s.ChangeType}.");
+					ApplicationLog.WriteInfo($"Tag-combination list synchronization {s.ChangeType}.");
 				else
-					Oblatix.ManicTime.Shared.Logging.ApplicationLog.WriteError($"Tag-combination list synchronization failed: {s.Exception}");
+					ApplicationLog.WriteError($"Tag-combination list synchronization failed: {s.Exception}");
 			}));
 			builder.RegisterType<ServerTagCombinationListSynchronizationScheduler>().SingleInstance();
 			builder.RegisterType<ServerTagCombinationListSynchronizationSchedulerStartupService>().SingleInstance();
 
 			// Tracker
-			builder.RegisterType<EventTrackerStub.LineEventTracker>().AsSelf().As<Tracker.EventTracking.IEventTracker>().SingleInstance();
-			builder.RegisterType<Tracker.TimelineCommandGenerators.AggregateTimelineCommandGenerator>();
+			builder.RegisterType<LineEventTracker>().AsSelf().As<IEventTracker>().SingleInstance();
+			builder.RegisterType<AggregateTimelineCommandGenerator>();
 			builder.RegisterType<SystemEventTrackingService>().SingleInstance();
 
 			builder.RegisterType<StartupServiceRegistry>().SingleInstance();
