@@ -86,10 +86,25 @@ namespace ManicTime.Client
                                 _statusChangedSubject.OnNext(
                                     new TimelineSynchronizationStatusChanged(server, serverTimeline, TimelineStatusChangeType.Started, null));
 
-                                var localDb = _timelineSynchronizationFactory.CreateLocal(serverTimeline);
+                                ILocalTimelineSynchronizationDatabase localDb;
+                                IRemoteTimelineSynchronizationDatabase remoteDb;
+                                ITimelineSynchronizationStateHandler stateHandler;
+                                try
+                                {
+                                    localDb = _timelineSynchronizationFactory.CreateLocal(serverTimeline);
                                     
-                                var remoteDb = _timelineSynchronizationFactory.CreateRemote(server, serverTimeline);
-                                var stateHandler = _timelineSynchronizationFactory.CreateHandler(server, serverTimeline);
+                                    remoteDb = _timelineSynchronizationFactory.CreateRemote(server, serverTimeline);
+                                    stateHandler = _timelineSynchronizationFactory.CreateHandler(server, serverTimeline);
+                                }
+                                catch (Exception exception)
+                                {
+                                    // The sync never starts: it ends here, and the key is freed so
+                                    // a later call can start it again.
+                                    _statusChangedSubject.OnNext(
+                                        new TimelineSynchronizationStatusChanged(server, serverTimeline, TimelineStatusChangeType.ErrorOccured, exception));
+                                    _updatingTimelines.TryRemove(serverTimelineUniqueKey, out _);
+                                    throw;
+                                }
 
                                 // Not awaited: the method returns once every sync is started. The
                                 // delegate checks the license and continueSync again, so the sync

@@ -109,6 +109,50 @@ namespace ManicTime.Client.Tests
 		}
 
 		[Fact]
+		public async Task ATimerFlushWhoseCommitFailedIsCommittedByTheNextFlush()
+		{
+			var settings = Path.Combine(_dataFolder, "settings.json");
+			File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"tracking.localStore.flushInterval\": 60", "\"tracking.localStore.flushInterval\": 1"));
+			await StartWriter().FlushAsync(TimeSpan.Zero, default);
+			var service = _containers.Last().Resolve<SystemEventTrackingService>();
+			await service.StartAsync(default);
+			_store.Failures.Enqueue((Docs, new IOException("disk full")));
+			await _containers.Last().Resolve<LineEventTracker>().RunAsync(new StringReader("2025-03-01T09:00:00+01:00 app Word | Report | a.docx"));
+			for (var i = 0; i < 100 && (await ActivitiesAsync(Docs)).Length == 0; i++)
+				await Task.Delay(100);
+			await service.StopAsync(default);
+
+			Assert.Empty(_store.Failures);
+			Assert.Equal(new[] { "a.docx 09:00-09:00" }, await ActivitiesAsync(Docs));
+		}
+
+		[Fact]
+		public async Task AnActivityCreatedInTwoTimelinesGetsItsItemAndUpdatesInItsOwnTimelineOnly()
+		{
+			StartWriter();
+			var generator = _containers.Last().Resolve<LocalStoreChangeGenerator>();
+			var create = new CreateActivity { Key = Guid.NewGuid(), Start = Time("09:00"), End = Time("09:00") };
+			var results = new EntityValues(new KeyValuePair<string, object>(ActivityTimeInterval.FieldName, new TimeInterval(Time("09:00"), Time("09:30")).ToByteArray()));
+			create.TimelineDetails.Add(new TimelineDetails { TimelineType = Apps });
+			create.TimelineDetails.Add(new TimelineDetails { TimelineType = Docs, Items = { new TimelineItem { ItemType = EntityTypes.ActivityItem, Key = "a.docx", Name = "a.docx", ResultingValues = results } } });
+			LocalStoreChangeGeneratorTimelineState[] states;
+			using (var timelineLock = await generator.LockAndGetTimelinesForUpdateAsync(default))
+				states = await generator.CreateChangesByTimelineKeyAsync(timelineLock.Timelines, TimelineCommandType.Activity, new object[] { create }, default);
+			var timelines = await _store.GetTimelinesAsync();
+			Change[] Changes(string schemaName) => states.Single(s => s.TimelineKey == timelines.Single(t => t.Schema.Type.Name == schemaName).TimelineKey).Changes;
+
+			Assert.Equal(new[] { ChangeType.CreateNew }, Changes(Apps).Where(c => c.EntityType == EntityTypes.Activity).Select(c => c.ChangeType));
+			// The Documents activity: created, updated to its item's results, then the final update.
+			var docs = Changes(Docs);
+			var activity = docs.Where(c => c.EntityType == EntityTypes.Activity).ToArray();
+			Assert.Equal(new[] { ChangeType.CreateNew, ChangeType.Update, ChangeType.Update }, activity.Select(c => c.ChangeType));
+			Assert.All(activity, c => Assert.Equal((Docs, activity[0].EntityId), (c.TimelineType, c.EntityId)));
+			Assert.Equal(Time("09:30"), activity.Last().NewValues.GetActivityTimeInterval().End);
+			Assert.Single(docs, c => c.EntityType == EntityTypes.ActivityItem);
+			Assert.Equal(docs.Length, docs.Select(c => c.ChangeId).Distinct().Count());
+		}
+
+		[Fact]
 		public async Task AConcurrencyConflictIsRetriedOnceAndASecondOneFailsTheFlush()
 		{
 			var writer = StartWriter();

@@ -213,9 +213,9 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 {
                     var entityType = item.ItemType;
 
-                    // Every activity change created so far for this command, across timelines,
-                    // gets an item change in the current timeline.
-                    changesByTimelineType.Values.Each(c =>
+                    // The current timeline's activity change gets an item change in the current
+                    // timeline.
+                    changesByTimelineType.Values.Where(c => c.TimelineType == timelineState.TimelineSchema.Type.Name).Each(c =>
                     {
                         var activityId = (Guid) c.NewValues.GetValue("key");
                         var activityChange = _changeFactory.CreateActivityItemChange(timelineState.TimelineSchema, timelineState.UpdateLastChangeId(),
@@ -224,16 +224,17 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                         timelineState.AddChange(activityChange, item.Key, activityId);
                     });
 
-                    var lastChange = changesByTimelineType.Values.First();
+                    var lastChange = changesByTimelineType[timelineState.TimelineSchema.Type.Name];
 
                     // An extra update is written only when the item's resulting values differ from
-                    // the activity's current values, ignoring key and name.
+                    // the activity's current values, ignoring key and name; the change it replaces
+                    // is added here, the update itself at the end.
                     if (item.ResultingValues != null && !item.ResultingValues.ValuesEqual(lastChange.NewValues.Without("key", "name")))
                     {
                         var activityChange = lastChange.CreateUpdate(timelineState.UpdateLastChangeId(), item.ResultingValues);
                         changesByTimelineType[timelineState.TimelineSchema.Type.Name] = activityChange;
 
-                        timelineState.AddChange(activityChange, item.Key, (Guid) lastChange.NewValues.GetValue("key"));
+                        timelineState.AddChange(lastChange, item.Key, (Guid) lastChange.NewValues.GetValue("key"));
                     }
                 }
             }
@@ -251,7 +252,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 var resultingValues = new EntityValues(createActivity.TimelineDetails.Select(td => new {td, lastItem = td.Items.LastOrDefault()}).Select(x => new {x, oldValues = x.td.RequestValues.Without(x.lastItem?.Key??"", x.lastItem?.Name ?? "")}).Select(x => new {x, newValues = x.x.lastItem?.ResultingValues?? x.oldValues }).Select(x => new KeyValuePair<string, object?>(x.x.x.td.TimelineType, x.newValues)).ToDictionary(kv=> kv.Key, kv=> kv.Value));
                 var resultingChange = lastTimelineChange.CreateUpdate(lastTimelineState.UpdateLastChangeId(), resultingValues);
                 changesByTimelineType[lastTimelineType] = resultingChange;
-                lastTimelineState.AddChange(resultingChange, createActivity.Key!, (Guid)resultingChange.NewValues.GetValue("key"));
+                lastTimelineState.AddChange(lastTimelineChange, createActivity.Key!, (Guid)resultingChange.NewValues.GetValue("key"));
             }
             
             // The final activity change for each timeline is added after its item changes.

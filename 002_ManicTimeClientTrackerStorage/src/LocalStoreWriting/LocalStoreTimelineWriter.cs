@@ -130,6 +130,13 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
           return;
         }
 
+        // A batch whose commit failed is committed first (its committed timelines are skipped),
+        // so its events are not lost to the new batch.
+        if (_uncommitedBatch != null)
+        {
+          await CommitBatchAsync(_uncommitedBatch, cancellationToken).ConfigureAwait(false);
+        }
+
         // An empty queue still produces a batch and a commit pass; the flush timer restarts either
         // way.
         var events = RemoveEventsFromUnprocessedQueue(_unprocessedEvents.Count).ToArray();
@@ -241,8 +248,8 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
       if (_localStoreLog != null)
       {
         // The stop entry is written only after the final flush ends, and is skipped if the token
-        // is cancelled first.
-        task = task.ContinueWith(t => _localStoreLog.AddStopAsync(), cancellationToken);
+        // is cancelled first; a failed flush still fails the returned task.
+        task = task.ContinueWith(t => { _localStoreLog.AddStopAsync(); return t; }, cancellationToken).Unwrap();
       }
 
       return task;

@@ -13,7 +13,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 {
     /// <summary>
     /// Starts the local store writer and sync scheduler at startup and flushes the writer on a
-    /// non-repeating timer that is restarted after each flush.
+    /// non-repeating timer, then again the interval less 3 seconds after each flush's start.
     /// </summary>
     public class SystemEventTrackingService : IStartupService
     {
@@ -82,7 +82,15 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 if (_flushTimer != null)
                 {
                     _flushTimer.Stop();
-                    await _localStoreTimelineWriter.StopAsync(cancellationToken).ConfigureAwait(false);
+                    try
+                    {
+                        await _localStoreTimelineWriter.StopAsync(cancellationToken).ConfigureAwait(false);
+                    }
+                    catch (Exception exception)
+                    {
+                        // A failed final flush is logged; its batch is committed again below.
+                        ApplicationLog.WriteError(exception);
+                    }
                     _localStoreServerSynchronizationScheduler.Stop();
                 }
                 // Set inside the lock so a later timer callback or delayed restart sees it and
@@ -97,8 +105,8 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
         }
 
         /// <summary>
-        /// async void because it is a timer event handler; exceptions from the flush are not caught
-        /// here.
+        /// async void because it is a timer event handler; a failed flush is logged, its batch is
+        /// committed again by the next flush, and the timer goes on.
         /// </summary>
         private async void FlushTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -112,7 +120,14 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     // for the full interval.
                     if (_localStoreTimelineWriter.ActiveTimelines.Length != 0)
                     {
-                        await _localStoreTimelineWriter.FlushAsync(TimeSpan.Zero, CancellationToken.None).ConfigureAwait(false);
+                        try
+                        {
+                            await _localStoreTimelineWriter.FlushAsync(TimeSpan.Zero, CancellationToken.None).ConfigureAwait(false);
+                        }
+                        catch (Exception exception)
+                        {
+                            ApplicationLog.WriteError(exception);
+                        }
                         if (_minIntervalBetweenFlush == TimeSpan.Zero)
                             _flushTimer.Start();
                         else
@@ -126,9 +141,9 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                             Task.Delay(TimeSpan.FromMilliseconds(delayMilliseconds)).ContinueWith(_ =>
                             {
                                 // Checked again because Stop may have run while the delay was
-                                // pending.
+                                // pending; the next flush runs at once, not a timer interval later.
                                 if (!_isStopped)
-                                    _flushTimer.Start();
+                                    FlushTimer_Elapsed(_flushTimer, null);
                             });
 #pragma warning restore 4014
                         }
