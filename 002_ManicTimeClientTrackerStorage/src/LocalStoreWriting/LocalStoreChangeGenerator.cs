@@ -59,15 +59,15 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             // repeats setup.
             if (_timelineKeyByTimelineType.Count == 0)
             {
-                var changedTimelines = await _trackerTimelineService.EnsureTimelinesExistAsync(cancellationToken).ConfigureAwait(false);
-                _trackedSchemas = changedTimelines.Select(t => t.Schema).ToArray();
+                var trackerTimelines = await _trackerTimelineService.EnsureTimelinesExistAsync(cancellationToken).ConfigureAwait(false);
+                _trackedSchemas = trackerTimelines.Select(t => t.Schema).ToArray();
                 // Schemas and timeline keys share an index, so _trackedSchemas[i] belongs to
-                // changedTimelines[i].
+                // trackerTimelines[i].
                 for (int i = 0; i < _trackedSchemas.Length; i++)
                 {
-                    var timelineKey = changedTimelines[i].TimelineKey;
+                    var timelineKey = trackerTimelines[i].TimelineKey;
                     _timelineKeyByTimelineType.Add(_trackedSchemas[i].Type.Name, timelineKey);
-                    _timelineCache[timelineKey] = changedTimelines[i];
+                    _timelineCache[timelineKey] = trackerTimelines[i];
                     // Each timeline keeps at most 100 recent activities.
                     _activityCache.Add(timelineKey, new LruCache<Guid, CachedActivity>(100));
                 }
@@ -211,15 +211,13 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
                 foreach (var item in timelineDetails.Items)
                 {
-                    var entityType = item.ItemType;
-
                     // The current timeline's activity change gets an item change in the current
                     // timeline.
                     changesByTimelineType.Values.Where(c => c.TimelineType == timelineState.TimelineSchema.Type.Name).Each(c =>
                     {
                         var activityId = (Guid) c.NewValues.GetValue("key");
                         var activityChange = _changeFactory.CreateActivityItemChange(timelineState.TimelineSchema, timelineState.UpdateLastChangeId(),
-                            activityId, entityType.Name, item.Key, item.Name);
+                            activityId, item.ItemType.Name, item.Key, item.Name);
 
                         timelineState.AddChange(activityChange, item.Key, activityId);
                     });
@@ -245,19 +243,19 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
             // A final update is added when any timeline has no items, or its last item's results
             // differ from the last timeline's activity values.
-            if (createActivity.TimelineDetails.Any(td => td.Items.Count == 0 || td.Items.Last().ResultingValues != null && !td.Items.Last().ResultingValues!.ValuesEqual(lastTimelineChange.NewValues.Without("key", "name"))))
+            if (createActivity.TimelineDetails.Any(td => td.Items.Count == 0 || td.Items.Last().ResultingValues != null && !td.Items.Last().ResultingValues.ValuesEqual(lastTimelineChange.NewValues.Without("key", "name"))))
             {
                 // Builds one value per timeline type: the last item's resulting values, or the
                 // request values without that item's key and name when there are no results.
                 var resultingValues = new EntityValues(createActivity.TimelineDetails.Select(td => new {td, lastItem = td.Items.LastOrDefault()}).Select(x => new {x, oldValues = x.td.RequestValues.Without(x.lastItem?.Key??"", x.lastItem?.Name ?? "")}).Select(x => new {x, newValues = x.x.lastItem?.ResultingValues?? x.oldValues }).Select(x => new KeyValuePair<string, object?>(x.x.x.td.TimelineType, x.newValues)).ToDictionary(kv=> kv.Key, kv=> kv.Value));
                 var resultingChange = lastTimelineChange.CreateUpdate(lastTimelineState.UpdateLastChangeId(), resultingValues);
                 changesByTimelineType[lastTimelineType] = resultingChange;
-                lastTimelineState.AddChange(lastTimelineChange, createActivity.Key!, (Guid)resultingChange.NewValues.GetValue("key"));
+                lastTimelineState.AddChange(lastTimelineChange, createActivity.Key, (Guid)resultingChange.NewValues.GetValue("key"));
             }
             
             // The final activity change for each timeline is added after its item changes.
             foreach (var change in changesByTimelineType)
-                stateByTimelineType[change.Key].AddChange(change.Value, createActivity.Key!, (Guid) change.Value.NewValues.GetValue("key"));
+                stateByTimelineType[change.Key].AddChange(change.Value, createActivity.Key, (Guid) change.Value.NewValues.GetValue("key"));
             
             return true;
         }
@@ -292,14 +290,14 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                             // key, for example WebSite gives 2 and File gives 3; any other key
                             // gives the default 0.
                             var folderKey = group.GroupType != null ? DocumentFolderKeyMapper.Get(group.GroupType) : null;
-                            int? folderId = folderKey != null ? FolderIdsByFolderKeys.GetValueOrDefault(folderKey) : (int?)null;
+                            int? folderId = folderKey != null ? FolderIdsByFolderKeys.GetValueOrDefault(folderKey) : null;
                             groupChange = _changeFactory.CreateDocumentGroupChange(
                                 timelineState.UpdateLastChangeId(),
                                 timelineState.UpdateLastEntityId(), group.Name, group.Color.ToRgbString(), null, group.Icon16, group.Icon32, 
                                 folderId, group.Key, group.GroupType, group.FullPath);
                             break;
                         // Only the applications and documents timelines can hold groups.
-                        default: throw new InvalidOperationException($"Unknown timeline type: {@group.TimelineType}");
+                        default: throw new InvalidOperationException($"Unknown timeline type: {group.TimelineType}");
                     }
                     timelineState.AddChange(groupChange, group.Key);
                 }
@@ -359,7 +357,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     var activityItemChanges = timelineChanges.Where(c => c.EntityType.TableName.StartsWith("ActivityItem")).Where(c => (int) c.NewValues.GetValue("activityId") == cachedActivity.Change.EntityId);
                     foreach (var activityItemChange in activityItemChanges)
                     {
-                        var itemChange = _changeFactory.DeleteActivityItemChange(state.TimelineSchema, state.UpdateLastChangeId(), activityItemChange, cachedActivity.Change.EntityId, (Guid)lastTimelineChange!.NewValues.GetValue("key"));
+                        var itemChange = _changeFactory.DeleteActivityItemChange(state.TimelineSchema, state.UpdateLastChangeId(), activityItemChange, cachedActivity.Change.EntityId, (Guid)lastTimelineChange.NewValues.GetValue("key"));
                         state.AddChange(itemChange, change.NewValues.GetValue<string>("key"), (Guid) change.NewValues.GetValue("key"));
                     }
 
@@ -414,17 +412,17 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                             // is found.
                             if (timelineType != cachedActivity.Change.TimelineType)
                             {
-                                var tempChange = FindActivityChange(state.Changes, cachedActivity.Change, (int) lastTimelineChange.NewValues.GetValue("groupId"), updateActivity.Start, updateActivity.End);
+                                var matchingChange = FindActivityChange(state.Changes, cachedActivity.Change, (int) lastTimelineChange.NewValues.GetValue("groupId"), updateActivity.Start, updateActivity.End);
 
-                                if (tempChange != null)
-                                    lastTimelineChange = tempChange;
+                                if (matchingChange != null)
+                                    lastTimelineChange = matchingChange;
                                 else
                                 {
                                     var timelineChanges = await _timelineService.GetNewChangesAsync(state.TimelineKey, cachedActivity.Change.ChangeId, 1000, cancellationToken).ConfigureAwait(false);
-                                    tempChange = FindActivityChange(timelineChanges.Changes, cachedActivity.Change, (int) lastTimelineChange.NewValues.GetValue("groupId"), updateActivity.Start, updateActivity.End);
+                                    matchingChange = FindActivityChange(timelineChanges.Changes, cachedActivity.Change, (int) lastTimelineChange.NewValues.GetValue("groupId"), updateActivity.Start, updateActivity.End);
 
-                                    if (tempChange != null)
-                                        lastTimelineChange = tempChange;
+                                    if (matchingChange != null)
+                                        lastTimelineChange = matchingChange;
                                     else
                                     {
                                         var change = _changeFactory.UpdateActivityChange(state.TimelineSchema, state.UpdateLastChangeId(), cachedActivity.Change.EntityId, updateActivity.Start, updateActivity.End);
@@ -437,8 +435,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                             // the cached interval still equals the initial one.
                             if (timelineType != cachedActivity.Change.TimelineType || cachedActivity.Change.NewValues.GetActivityTimeInterval() == initialTimeInterval)
                             {
-                                var updateLastChangeId = state.UpdateLastChangeId();
-                                var change = lastTimelineChange.CreateUpdate(updateLastChangeId,
+                                var change = lastTimelineChange.CreateUpdate(state.UpdateLastChangeId(),
                                     new EntityValues(new KeyValuePair<string, object?>(ActivityTimeInterval.FieldName, updateActivity.TimeInterval.ToByteArray())));
                                 state.AddChange(change, change.NewValues.GetValue<string>("key"), (Guid) change.NewValues.GetValue("key"));
                             }
@@ -448,8 +445,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                             var timelineChanges = await _timelineService.GetNewChangesAsync(state.TimelineKey, cachedActivity.Change.ChangeId, 1000, cancellationToken).ConfigureAwait(false);
                             foreach (var timelineChange in timelineChanges.Changes.Where(c => c.EntityType.IsActivityItem()))
                             {
-                                var updateLastChangeId = state.UpdateLastChangeId();
-                                var change = lastTimelineChange.CreateUpdate(updateLastChangeId,
+                                var change = lastTimelineChange.CreateUpdate(state.UpdateLastChangeId(),
                                     new EntityValues(new KeyValuePair<string, object?>(ActivityTimeInterval.FieldName, updateActivity.TimeInterval.ToByteArray())));
                                 state.AddChange(change, change.NewValues.GetValue<string>("key"), (Guid) change.NewValues.GetValue("key"));
                             }
