@@ -136,8 +136,7 @@ namespace ManicTime.Client
                                                 // checking keys for this server.
                                                 using (await _lock.LockAsync(serverKey, CancellationToken.None))
                                                 {
-                                                    bool removed;
-                                                    _updatingTimelines.TryRemove(serverTimelineUniqueKey, out removed);
+                                                    _updatingTimelines.TryRemove(serverTimelineUniqueKey, out _);
                                                 }
                                             }
                                             catch (OperationCanceledException)
