@@ -25,7 +25,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
     public class TrackerTimelineService
     {
         private readonly GlobalAppSettings _appSettings;
-        private readonly Shared.Storage.Timelines.ITimelineService _timelineService;
+        private readonly ITimelineService _timelineService;
         private readonly TimelineLockService _timelineLockService;
         private readonly IDeviceInfoReader _deviceInfoReader;
         private readonly LocalStoreChangeFactory _changeFactory;
@@ -39,7 +39,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
 
         public TrackerTimelineService(
             GlobalAppSettings appSettings,
-            Shared.Storage.Timelines.ITimelineService timelineService,
+            ITimelineService timelineService,
             TimelineLockService timelineLockService,
             IDeviceInfoReader deviceInfoReader,
             LocalStoreChangeFactory changeFactory)
@@ -86,9 +86,9 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
                     {
                         // Matched by schema type name, so an existing timeline of that schema is
                         // reused and not created again.
-                        var t = allTimelines.FirstOrDefault(x => x.Schema.Type.Name == timelineSchema.Type.Name);
-                        if (t != null)
-                            result.Add(t);
+                        var timeline = allTimelines.FirstOrDefault(x => x.Schema.Type.Name == timelineSchema.Type.Name);
+                        if (timeline != null)
+                            result.Add(timeline);
                         else
                         {
                             var systemInfo = SystemInfo.GetSystemInfo(SystemEnvironment.GetCurrent());
@@ -101,8 +101,8 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
                                 Changes = CreateTimelineChanges(timelineSchema.Type.Name)
                             };
 
-                            t = await _timelineService.CreateTimelineAsync(createTimeline).ConfigureAwait(false);
-                            result.Add(t);
+                            timeline = await _timelineService.CreateTimelineAsync(createTimeline).ConfigureAwait(false);
+                            result.Add(timeline);
                             // Sync settings are updated only when a server with synchronization
                             // settings is configured.
                             var serverSynchronizationSettings = (await _appSettings.GetSnapshot().RetryingGetServerAsync())?.GetSynchronizationSettings();
@@ -112,7 +112,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
                                 // timelineSettings may be null when no rule includes this schema
                                 // for device timelines; Include is then skipped, but the null is
                                 // still passed to Add.
-                                timelineSettings?.Include(t.Id, t.SchemaId, t.Encrypted);
+                                timelineSettings?.Include(timeline.Id, timeline.SchemaId, timeline.Encrypted);
                                 var installationSynchronizationSettings = _appSettings.GetInstalation().GetSynchronizationSettings();
                                 installationSynchronizationSettings.Add(timelineSettings);
                                 await _appSettings.GetSnapshot().SetSynchronization(serverSynchronizationSettings, installationSynchronizationSettings);
@@ -132,7 +132,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
         private IEnumerable<Change> CreateTimelineChanges(string schemaName)
         {
             // changeId starts null and Next is called on it. The last call in each branch does not
-            // store its result, so both the last two changes come from the same predecessor.
+            // store its result, as no change follows it.
             RandomSequence changeId = null;
             if (schemaName == ChangeLogSchemas.Application.Type.Name)
             {
