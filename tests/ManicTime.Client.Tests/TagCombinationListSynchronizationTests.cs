@@ -17,7 +17,7 @@ using Status = ManicTime.Client.TagCombinations.ServerTagCombinations.ServerTagC
 namespace ManicTime.Client.Tests
 {
 	/// <summary>
-	/// J3 behind the license check: runs start at ServerTagCombinationListSynchronizationService.SynchronizeAsync.
+	/// Tag-combination list synchronization behind the license check: runs start at ServerTagCombinationListSynchronizationService.SynchronizeAsync.
 	/// </summary>
 	public class TagCombinationListSynchronizationTests : IDisposable
 	{

@@ -22,7 +22,7 @@ using Xunit;
 namespace ManicTime.Client.Tests
 {
 	/// <summary>
-	/// Timeline sync (J1) through the factory's parts against the sync server stand-in; it starts
+	/// Timeline sync through the factory's parts against the sync server stand-in; it starts
 	/// behind the license check, at TimelineSynchronizationService.
 	/// </summary>
 	public class TimelineSynchronizationTests : IDisposable
